@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using Microsoft.Deployment.Compression.Cab;
+
+namespace Norrevik
+{
+    public class Utils
+    {
+        /// <summary>
+        /// Uses Microsoft.Deployment.Compression API to unpack a CAB file to a temporary folder for modification.
+        /// </summary>
+        /// <param name="sFileName">The target CAB file full path value (*.xsn).</param>
+        /// <returns>The folder name of the extracted CAB file (full path).</returns>
+        public static String ExtractXSNToFolder( string sFileName )
+        {
+            string sDirName = null;
+
+            try {
+                // Setup the cabinet and destination for the extraction.
+                sDirName = Path.GetTempPath() + @"TEMP_" + DateTime.Now.Ticks + Path.DirectorySeparatorChar;
+                string sXsn = Path.ChangeExtension( sFileName, "cab" );
+
+                // The source file is renamed to .cab rather than copied, so after this runs the
+                // original .xsn no longer exists at its path. Any existing .cab with that name is
+                // deleted first so the move does not fail.
+                if( File.Exists( sXsn ) ) {
+                    File.Delete( sXsn );
+                }
+                File.Move( sFileName, sXsn );
+
+                ExpandCabFile( sXsn, sDirName );
+            } catch( Exception ex ) {
+                MessageBox.Show( "An error occurred extracting the template. " + 
+                                 "Error message: " + ex.Message );
+                // Callers detect failure by an empty string; the user has already been shown the
+                // message.
+                return string.Empty;
+            }
+
+            // Return the folder name (full path).
+            return sDirName;
+        }
+
+        /// <summary>
+        /// Uses Microsoft.Deployment.Compression API to expand a CAB file into a destination folder.
+        /// </summary>
+        /// <param name="cabFile">The CAB file (full path - *.cab) to be expanded.</param>
+        /// <param name="destDir">The destination folder to hold extracted CAB content (full path).</param>
+        /// <returns>True - success; False - failure</returns>
+        private static bool ExpandCabFile( string cabFile, string destDir )
+        {
+            // Create the target directory.
+            DirectoryInfo di = Directory.CreateDirectory( destDir );
+ 
+            // Confirm the existence of the destination directory.
+            if( !Directory.Exists( destDir ) ) {
+                // Returning false here is not checked by the caller, so extraction would continue
+                // to report success with the folder path.
+                return false;
+            }
+ 
+            // Open and extract the cabinet contents to the dest folder.
+            CabInfo cabinetFileInfo = new CabInfo( cabFile );
+
+            cabinetFileInfo.Unpack( destDir );
+
+            return true;
+        }       
+
+        /// <summary>
+        /// Removes directories.
+        /// </summary>
+        /// <param name="sDirectoryPath">A string representing the directory path.</param>
+        /// <param name="bRecursive">Sets whether or not to recursively delete sub directories.</param>
+        public static bool RemoveDirectory( string sDirectoryPath, bool bRecursive )
+        {
+            try {
+                // This fails if the folder is not empty and bRecursive is false. The failure is
+                // shown to the user and returned as false instead of being thrown.
+                Directory.Delete( sDirectoryPath, bRecursive );
+                return true;
+            } catch( Exception e ) {
+                MessageBox.Show( "An error occurred removing the temporary directory. " + 
+                                 "Error message: " + e.Message );
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Deletes one file and reports any failure to the user rather than throwing. Returns true
+        /// on success and false otherwise.
+        /// </summary>
+        public static bool RemoveFile( string sFilePath )
+        {
+            try {
+                File.Delete( sFilePath );
+                return true;
+            } catch( Exception e ) {
+                MessageBox.Show( "An error occurred removing a temporary file. " + 
+                                 "Error message: " + e.Message );
+                return false;
+            }
+        }
+    }
+}
