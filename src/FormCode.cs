@@ -1116,6 +1116,7 @@ namespace Norrevik
                             if (idxLastStripe == sValidSiteUrl.Length - 1)
                             {
                                 sValidSiteUrl = sValidSiteUrl.Remove(idxLastStripe);
+                                siteUrlNode.SetValue(sValidSiteUrl);
                             }
                         }
                     }

@@ -33,6 +33,9 @@ namespace Norrevik
             } catch( Exception ex ) {
                 MessageBox.Show( "An error occurred extracting the template. " + 
                                  "Error message: " + ex.Message );
+                if( Directory.Exists( sDirName ) ) {
+                    RemoveDirectory( sDirName, true );
+                }
                 // Callers detect failure by an empty string; the user has already been shown the
                 // message.
                 return string.Empty;
