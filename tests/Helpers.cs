@@ -86,6 +86,15 @@ namespace Tests
                     new XElement(My + "SharePointColumn", row.Split('=')[1]))));
         }
 
+        /// <summary>A form template (.xsn) packed by Debian's gcab from the template's own manifest and sample data.</summary>
+        internal static string Xsn()
+        {
+            string xsn = Path.Combine(NewFolder(), "source.xsn");
+            string template = Path.Combine(Root, "template");
+            System.Diagnostics.Process.Start("gcab", $"-c -n \"{xsn}\" \"{template}/manifest.xsf\" \"{template}/sampledata.xml\"").WaitForExit();
+            return xsn;
+        }
+
         internal static string NewFolder()
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "norrevik-test-" + Guid.NewGuid().ToString("N"))).FullName;
