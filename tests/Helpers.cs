@@ -152,7 +152,7 @@ namespace Tests
     {
         internal const string Orders = "{6F1C2B3A-1E7D-4B8A-9C21-0A5D3E7F1001}";
         internal const string Lines = "{6F1C2B3A-1E7D-4B8A-9C21-0A5D3E7F1002}";
-        internal readonly TextWriter Log = TextWriter.Synchronized(new StringWriter());
+        private readonly StringWriter log = new StringWriter();
         internal readonly string Url;
         private readonly ListsService service;
 
@@ -162,9 +162,15 @@ namespace Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            service = new ListsService(Path.Combine(OpenForm.Root, "stubs", "SharePoint", "site.xml"), Log);
+            service = new ListsService(Path.Combine(OpenForm.Root, "stubs", "SharePoint", "site.xml"), TextWriter.Synchronized(log));
             service.Start(port);
             Url = "http://127.0.0.1:" + port + "/sites/demo";
+        }
+
+        /// <summary>What the stand-in printed of the items it stored.</summary>
+        internal string Log
+        {
+            get { lock (log) { return log.ToString(); } }
         }
 
         public void Dispose()
