@@ -44,6 +44,11 @@ namespace Microsoft.Office.InfoPath
             FinishInitialization();
         }
 
+        internal void Stop()
+        {
+            OnShutdown();
+        }
+
         protected object GetHostObject(string primaryType, string primaryCookie)
         {
             return primaryType.EndsWith(".EventManager") ? (object)host.Events : host.Application;

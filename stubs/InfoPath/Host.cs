@@ -52,7 +52,7 @@ namespace Microsoft.Office.InfoPath
             while ((line = Console.ReadLine()) != null && host.Run(line))
             {
             }
-            host.form.GetType().GetMethod("OnShutdown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(host.form, null);
+            host.form.Stop();
         }
 
         /// <summary>
