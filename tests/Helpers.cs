@@ -24,11 +24,11 @@ namespace Tests
         internal static readonly XNamespace My = "http://schemas.microsoft.com/office/infopath/2003/myXSD/2010-05-20T09:00:00";
         internal static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
         internal readonly StringWriter Output = new StringWriter();
-        private readonly Microsoft.Office.InfoPath.Host host;
+        private Microsoft.Office.InfoPath.Host host;
 
         internal OpenForm(string savedForm = null)
         {
-            host = new Microsoft.Office.InfoPath.Host(Path.Combine(Root, "template"), typeof(Norrevik.FormCode).Assembly.Location, savedForm, Output);
+            Guard(() => host = new Microsoft.Office.InfoPath.Host(Path.Combine(Root, "template"), typeof(Norrevik.FormCode).Assembly.Location, savedForm, Output));
         }
 
         private static string FindRoot(string folder)
@@ -40,7 +40,21 @@ namespace Tests
         {
             foreach (string command in commands)
             {
-                host.Run(command);
+                Guard(() => host.Run(command));
+            }
+        }
+
+        /// <summary>Outside Dialogs.Answer, a dialog that no test expects is closed and written to the output.</summary>
+        private void Guard(Action action)
+        {
+            if (Dialogs.Answering)
+            {
+                action();
+                return;
+            }
+            foreach (string dialog in Dialogs.Answer(action))
+            {
+                Output.WriteLine("unexpected dialog: " + dialog);
             }
         }
 
@@ -48,7 +62,7 @@ namespace Tests
         internal XElement Xml(string target)
         {
             int start = Output.ToString().Length;
-            host.Run("show " + target);
+            Run("show " + target);
             return XElement.Parse(Output.ToString().Substring(start).Trim());
         }
 
@@ -108,6 +122,8 @@ namespace Tests
     /// </summary>
     internal static class Dialogs
     {
+        internal static bool Answering;
+
         internal static List<string> Answer(Action action, params string[] answers)
         {
             var seen = new List<string>();
@@ -141,7 +157,15 @@ namespace Tests
                     buttons.First(b => b.Text == "OK" || b.Text == "Open" || b.Text == "Save").PerformClick();
                 };
                 timer.Start();
-                action();
+                Answering = true;
+                try
+                {
+                    action();
+                }
+                finally
+                {
+                    Answering = false;
+                }
             }
             return seen;
         }
