@@ -251,9 +251,9 @@ namespace Microsoft.Office.InfoPath
                 Change queued = changed.FirstOrDefault(same);
                 if (queued == null)
                 {
-                    string oldValue = before.Any(same) ? before.First(same).OldValue : null;
+                    Change earlier = before.FirstOrDefault(same);
                     changed.Add(queued = change);
-                    queued.OldValue = oldValue;
+                    queued.OldValue = earlier == null ? null : earlier.OldValue;
                 }
                 queued.Sender = change.Sender;
                 queued.NewValue = after.Any(same) ? change.Site.InnerText : null;
