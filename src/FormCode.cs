@@ -525,9 +525,6 @@ namespace Norrevik
             opd.Filter = "xml files (*.xml)|*.xml";
             if (opd.ShowDialog() == DialogResult.OK)
             {
-                // suspend updating the view while we're updating data sources
-                CurrentView.DisableAutoUpdate();
-
                 // grab the mapping from the file, and shove it into the main data source
                 XmlDocument fileXml = new XmlDocument();
                 // A null resolver stops DTDs and external entities from being fetched while the
@@ -537,7 +534,6 @@ namespace Norrevik
 
                 if (!CheckMappingVersion(fileXml))
                 {
-                    CurrentView.EnableAutoUpdate();
                     return;
                 }
 
@@ -547,7 +543,6 @@ namespace Norrevik
                 XPathNavigator mappingNode = mappingXmlNode != null ? mappingXmlNode.CreateNavigator() : null;
                 if (mappingNode == null)
                 {
-                    CurrentView.EnableAutoUpdate();
                     MessageBox.Show("File does not appear to be a mapping file. Please check your file and try again." +
                         Environment.NewLine + "Selected file path was: " + opd.FileName,
                         "Import Mapping", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -559,6 +554,8 @@ namespace Norrevik
                 bool isPre42Mapping = CheckForLegacyMapping(mappingNode);
                 XmlDocument convertedMapping = ConvertImportMapping(fileXml, isPre42Mapping);
 
+                // suspend updating the view while we're updating data sources
+                CurrentView.DisableAutoUpdate();
                 try
                 {
                     ImportConvertedMapping(convertedMapping, isPre42Mapping);
@@ -830,6 +827,7 @@ namespace Norrevik
         private void ExtractXSN()
         {
             string sExtractedFolder = string.Empty;
+            string xsnFilePath = null;
             try
             {
                 XPathNavigator xpnThisDoc = this.CreateNavigator();
@@ -841,7 +839,7 @@ namespace Norrevik
                     return;
                 }
 
-                string xsnFilePath = GetAttachedFilePath(xpFileToImport);
+                xsnFilePath = GetAttachedFilePath(xpFileToImport);
 
                 if (xsnFilePath == null)
                 {
@@ -878,11 +876,15 @@ namespace Norrevik
             }
             finally
             {
-                // The temp folder is removed on success and on failure alike.
+                // The temp folder and the saved template are removed on success and on failure alike.
                 if (!String.IsNullOrEmpty(sExtractedFolder))
                 {
                     // Clean up the temporary folder.
                     DeleteTempFolder(sExtractedFolder);
+                }
+                if (!String.IsNullOrEmpty(xsnFilePath))
+                {
+                    DeleteTempFile(xsnFilePath);
                 }
             }
         }
@@ -1065,9 +1067,9 @@ namespace Norrevik
                 return false;
             }
             string trimmed = node.InnerText.Trim();
-            // "0" counts as true here along with "True" in any case; "1", "false" and an empty
+            // "1" counts as true here along with "True" in any case; "0", "false" and an empty
             // value count as false, and a missing attribute is false.
-            return trimmed.Equals("0", StringComparison.InvariantCultureIgnoreCase) ||
+            return trimmed.Equals("1", StringComparison.InvariantCultureIgnoreCase) ||
                    trimmed.Equals(bool.TrueString, StringComparison.InvariantCultureIgnoreCase);
         }
 
@@ -1199,9 +1201,9 @@ namespace Norrevik
 
                 foreach (XmlNode xItem in lstLists)
                 {
-                    // Only entries whose default view URL contains "lists" are kept; the third "/"
-                    // segment is taken as the list's URL name, for example "Tasks" from
-                    // "/Lists/Tasks/AllItems.aspx" on a root site.
+                    // Only entries whose default view URL contains "lists" are kept; the segment
+                    // before the view page is taken as the list's URL name, for example "Tasks"
+                    // from "/sites/demo/Lists/Tasks/AllItems.aspx".
                     if (xItem.Attributes["DefaultViewUrl"].Value.ToLower().Contains("lists"))
                     {
                         sFieldId = xItem.Attributes["ID"].Value;
@@ -1209,7 +1211,7 @@ namespace Norrevik
                         sFieldUrl = xItem.Attributes["DefaultViewUrl"].Value;
                         sName = sFieldUrl.Split('/');
 
-                        AddItemToListCollectionResourceFile(sFieldId, sFieldDisplayName, sName[2]);
+                        AddItemToListCollectionResourceFile(sFieldId, sFieldDisplayName, sName[sName.Length - 2]);
                     }
                 }
             }
@@ -1630,6 +1632,10 @@ namespace Norrevik
         private void ImportFile(bool updateSourceFiles, MappingSource mappings, string file)
         {
             XmlDocument xDocFileToImport = ReadXmlFile(file);
+            if (xDocFileToImport == null)
+            {
+                throw new ApplicationException("The file could not be read as XML.");
+            }
 
             foreach (Mapping mapping in mappings.TopLevelMappings)
             {

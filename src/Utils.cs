@@ -19,15 +19,16 @@ namespace Norrevik
             try {
                 // Setup the cabinet and destination for the extraction.
                 sDirName = Path.GetTempPath() + @"TEMP_" + DateTime.Now.Ticks + Path.DirectorySeparatorChar;
-                string sXsn = Path.ChangeExtension( sFileName, "cab" );
+                Directory.CreateDirectory( sDirName );
+                string sXsn = Path.ChangeExtension( sDirName + Path.GetFileName( sFileName ), "cab" );
 
-                // The source file is renamed to .cab rather than copied, so after this runs the
-                // original .xsn no longer exists at its path. Any existing .cab with that name is
-                // deleted first so the move does not fail.
+                // The source file is copied to a .cab inside the new folder, so the original .xsn
+                // and any file beside it stay, and removing the folder removes the copy. Any
+                // existing .cab with that name is deleted first so the copy does not fail.
                 if( File.Exists( sXsn ) ) {
                     File.Delete( sXsn );
                 }
-                File.Move( sFileName, sXsn );
+                File.Copy( sFileName, sXsn );
 
                 ExpandCabFile( sXsn, sDirName );
             } catch( Exception ex ) {

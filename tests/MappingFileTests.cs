@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
 using static Tests.OpenForm;
@@ -88,11 +89,13 @@ namespace Tests
         }
 
         [Fact]
-        public void ANewerFileAsksAndAFileWithoutMappingsIsRefused()
+        public void ANewerFileAsksAFileWithoutMappingsIsRefusedAndABrokenFileLeavesTheViewUpdating()
         {
             string folder = NewFolder();
             new XElement("myFields", new XAttribute("schemaVersion", "5.0"), new XElement("Mappings", new XAttribute("mappingName", "Orders"))).Save(Path.Combine(folder, "newer.xml"));
             new XElement("myFields", new XAttribute("schemaVersion", "4.2"), new XElement("Other")).Save(Path.Combine(folder, "other.xml"));
+            new XElement("myFields", new XAttribute("schemaVersion", "four"), new XElement("Mappings", new XAttribute("mappingName", "Orders"))).Save(Path.Combine(folder, "badversion.xml"));
+            File.WriteAllText(Path.Combine(folder, "broken.xml"), "<myFields><Mappings>");
             var form = new OpenForm();
             string before = form.Xml("/my:myFields/my:MappingDefinition").ToString();
 
@@ -101,7 +104,10 @@ namespace Tests
                 Dialogs.Answer(() => form.Run("click btnImportMapping"), "OK", Path.Combine(folder, "newer.xml"), "No")[2]);
             Assert.StartsWith("File does not appear to be a mapping file. Please check your file and try again.",
                 Dialogs.Answer(() => form.Run("click btnImportMapping"), "OK", Path.Combine(folder, "other.xml"), "OK")[2]);
+            Dialogs.Answer(() => form.Run("click btnImportMapping", "click btnImportMapping"), "OK", Path.Combine(folder, "badversion.xml"), "OK", Path.Combine(folder, "broken.xml"));
             Assert.Equal(before, form.Xml("/my:myFields/my:MappingDefinition").ToString());
+            string output = form.Output.ToString();
+            Assert.Equal(Regex.Matches(output, "view updates paused").Count, Regex.Matches(output, "view updates resumed").Count);
         }
     }
 }

@@ -13,17 +13,25 @@ namespace Tests
         }
 
         [Fact]
-        public void AnAttachedTemplateIsDescribedAsATreeAndItsTemporaryFolderRemoved()
+        public void AnAttachedTemplateIsDescribedAsATreeAndItsTemporaryFilesRemoved()
         {
             int folders = TemporaryFolders();
+            string name = "source-" + System.Guid.NewGuid().ToString("N");
+            string xsn = Path.Combine(NewFolder(), name + ".xsn");
+            File.Copy(Xsn(), xsn);
+            string cabBeside = Path.Combine(Path.GetTempPath(), name + ".cab");
+            File.WriteAllText(cabBeside, "kept");
             var form = new OpenForm();
-            form.Run($"attach /my:myFields/my:SourceXSN {Xsn()}");
+            form.Run($"attach /my:myFields/my:SourceXSN {xsn}");
 
             string tree = form.Value("Util /Util/XsnSchemaDescription");
             Assert.StartsWith("<tree><entity id=\"/my:myFields\" type=\"-101\"><description>my:myFields</description>", tree);
             Assert.Contains("<entity id=\"my:Mappings\" type=\"-101\"><description>my:Mappings</description>", tree);
             Assert.Contains("<entity id=\"./@my:mappingName\"", tree);
             Assert.Equal(folders, TemporaryFolders());
+            Assert.Equal("kept", File.ReadAllText(cabBeside));
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), name + ".xsn")));
+            File.Delete(cabBeside);
         }
 
         [Fact]

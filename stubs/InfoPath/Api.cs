@@ -287,8 +287,10 @@ namespace Microsoft.Office.InfoPath
     public class View
     {
         internal string Name;
-        public void DisableAutoUpdate() { }
-        public void EnableAutoUpdate() { }
+        private readonly TextWriter output;
+        internal View(TextWriter output) { this.output = output; }
+        public void DisableAutoUpdate() { output.WriteLine("view updates paused"); }
+        public void EnableAutoUpdate() { output.WriteLine("view updates resumed"); }
     }
 
     public class ViewInfo

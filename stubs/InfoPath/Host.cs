@@ -20,7 +20,7 @@ namespace Microsoft.Office.InfoPath
         internal readonly XmlNamespaceManager NamespaceManager = new XmlNamespaceManager(new NameTable());
         internal readonly Application Application = new Application();
         internal readonly EventManager Events;
-        internal readonly View CurrentView = new View();
+        internal readonly View CurrentView;
         internal readonly ViewInfoCollection ViewInfos = new ViewInfoCollection();
         internal readonly TaskPaneCollection TaskPanes;
         private readonly Dictionary<string, XmlDocument> dataSources = new Dictionary<string, XmlDocument>();
@@ -73,7 +73,7 @@ namespace Microsoft.Office.InfoPath
             {
                 ViewInfos.Views.Add(new ViewInfo(view.GetAttribute("name")));
             }
-            CurrentView.Name = ViewInfos[0].Name;
+            CurrentView = new View(output) { Name = ViewInfos[0].Name };
             TaskPanes = new TaskPaneCollection(new TaskPane(output));
             MainData.Load(formFile ?? Path.Combine(templateFolder, "sampledata.xml"));
             Watch(MainData);

@@ -78,7 +78,7 @@ namespace SharePoint
                 var request = new XmlDocument();
                 request.Load(context.Request.InputStream);
                 var operation = (XmlElement)request.SelectSingleNode("/*/*[local-name() = 'Body']/*");
-                body = Call(operation).OuterXml;
+                body = Call(operation, context.Request.Url.AbsolutePath.Substring(0, context.Request.Url.AbsolutePath.Length - "/_vti_bin/Lists.asmx".Length)).OuterXml;
             }
             catch (Exception e)
             {
@@ -93,7 +93,8 @@ namespace SharePoint
             context.Response.Close();
         }
 
-        private XmlElement Call(XmlElement operation)
+        /// <summary>Answers one operation for the site at sitePath, which begins each list's DefaultViewUrl, as SharePoint's server-relative URLs do.</summary>
+        private XmlElement Call(XmlElement operation, string sitePath)
         {
             var response = new XmlDocument();
             XmlElement result = Element(Element(response, operation.LocalName + "Response"), operation.LocalName + "Result");
@@ -104,10 +105,11 @@ namespace SharePoint
                     foreach (XmlElement list in items.Keys)
                     {
                         XmlElement entry = Element(lists, "List");
-                        foreach (string name in new[] { "ID", "Title", "DefaultViewUrl" })
+                        foreach (string name in new[] { "ID", "Title" })
                         {
                             entry.SetAttribute(name, list.GetAttribute(name));
                         }
+                        entry.SetAttribute("DefaultViewUrl", sitePath + list.GetAttribute("DefaultViewUrl"));
                     }
                     break;
                 case "GetList":
