@@ -23,11 +23,7 @@ namespace Norrevik
                 string sXsn = Path.ChangeExtension( sDirName + Path.GetFileName( sFileName ), "cab" );
 
                 // The source file is copied to a .cab inside the new folder, so the original .xsn
-                // and any file beside it stay, and removing the folder removes the copy. Any
-                // existing .cab with that name is deleted first so the copy does not fail.
-                if( File.Exists( sXsn ) ) {
-                    File.Delete( sXsn );
-                }
+                // and any file beside it stay, and removing the folder removes the copy.
                 File.Copy( sFileName, sXsn );
 
                 ExpandCabFile( sXsn, sDirName );

@@ -15,6 +15,7 @@ namespace SharePoint
     public class ListsService
     {
         private const string Soap = "http://schemas.microsoft.com/sharepoint/soap/";
+        private const string ServicePath = "/_vti_bin/Lists.asmx";
         private readonly XmlDocument site = new XmlDocument();
         private readonly Dictionary<XmlElement, SortedDictionary<int, Dictionary<string, string>>> items =
             new Dictionary<XmlElement, SortedDictionary<int, Dictionary<string, string>>>();
@@ -69,16 +70,17 @@ namespace SharePoint
         {
             string body;
             int status = 200;
+            string path = context.Request.Url.AbsolutePath;
             try
             {
-                if (context.Request.HttpMethod != "POST" || !context.Request.Url.AbsolutePath.EndsWith("/_vti_bin/Lists.asmx", StringComparison.OrdinalIgnoreCase))
+                if (context.Request.HttpMethod != "POST" || !path.EndsWith(ServicePath, StringComparison.OrdinalIgnoreCase))
                 {
-                    throw new FileNotFoundException("No web service at " + context.Request.Url.AbsolutePath);
+                    throw new FileNotFoundException("No web service at " + path);
                 }
                 var request = new XmlDocument();
                 request.Load(context.Request.InputStream);
                 var operation = (XmlElement)request.SelectSingleNode("/*/*[local-name() = 'Body']/*");
-                body = Call(operation, context.Request.Url.AbsolutePath.Substring(0, context.Request.Url.AbsolutePath.Length - "/_vti_bin/Lists.asmx".Length)).OuterXml;
+                body = Call(operation, path.Substring(0, path.Length - ServicePath.Length)).OuterXml;
             }
             catch (Exception e)
             {
