@@ -200,7 +200,7 @@ namespace Norrevik
             {
                 if (!string.IsNullOrEmpty(columnListName))
                 {
-                    bool bRslt = LoadListColumns(navPath, columnListName);
+                    LoadListColumns(navPath, columnListName);
                 }
                 else
                 {
@@ -233,10 +233,9 @@ namespace Norrevik
 
             if (null != xpnFirstMapping)
             {
-                XPathNavigator xpnGroupIndicator = xpnGroup.CreateNavigator().SelectSingleNode("my:RepeatingGroup", NamespaceManager);
+                XPathNavigator xpnGroupIndicator = xpnGroup.SelectSingleNode("my:RepeatingGroup", NamespaceManager);
 
-                string sPrevValue = e.OldValue == null ? "" : e.OldValue.ToString();
-                string sNewValue = e.NewValue == null ? "" : e.NewValue.ToString();
+                string sNewValue = e.NewValue == null ? "" : e.NewValue;
 
                 // The prompt appears only when the new value disagrees with the RepeatingGroup
                 // state: turning repeating on while no group is set, or off while one is set.
@@ -300,12 +299,12 @@ namespace Norrevik
             // The tree value is pipe-delimited: field 0 is the node path (or "n" for none), field
             // 2 the id of the button that opened the pane, field 4 the tree path. At least five
             // fields are required or the indexing throws.
-            string sNewValue = e.NewValue.ToString();
+            string sNewValue = e.NewValue;
             char[] cDelimiter = { '|' };
             string[] sSplitNewValue = sNewValue.Split(cDelimiter);
-            string sNewValueArray = sSplitNewValue[0].ToString();
-            string sCaller = sSplitNewValue[2].ToString();
-            string sNewXPath = sSplitNewValue[4].ToString();
+            string sNewValueArray = sSplitNewValue[0];
+            string sCaller = sSplitNewValue[2];
+            string sNewXPath = sSplitNewValue[4];
             string[] sNewPath = sNewXPath.Split("/".ToCharArray());
             // Only the last segment of the tree path is kept in sNewXPath; sNewPath still holds
             // all of them for the walk below.
@@ -505,8 +504,7 @@ namespace Norrevik
             FolderBrowserDialog folder = new FolderBrowserDialog();
             if (folder.ShowDialog() == DialogResult.OK)
             {
-                var scope = MainDataSource; //data in myFields from main secondary data source.
-                var folderPath = scope.CreateNavigator().SelectSingleNode("/my:myFields/my:FolderPath", NamespaceManager);
+                var folderPath = MainDataSource.CreateNavigator().SelectSingleNode("/my:myFields/my:FolderPath", NamespaceManager);
                 folderPath.SetValue(folder.SelectedPath);
             }
         }
@@ -946,9 +944,7 @@ namespace Norrevik
             XmlNamespaceManager nsMgrResp = new XmlNamespaceManager(xResp.NameTable);
             nsMgrResp.AddNamespace("mss", "http://schemas.microsoft.com/sharepoint/soap/");
 
-            XmlNodeList lstFields = xResp.SelectNodes("//mss:List/mss:Fields/mss:Field", nsMgrResp);
-
-            return lstFields;
+            return xResp.SelectNodes("//mss:List/mss:Fields/mss:Field", nsMgrResp);
         }
 
         private XPathNavigator EnsureColumnListNode(string sListName)
@@ -1097,7 +1093,7 @@ namespace Norrevik
             if (null != siteUrlNode)
             {
                 //Ensure Validity
-                sValidSiteUrl = siteUrlNode.Value.ToString();
+                sValidSiteUrl = siteUrlNode.Value;
                 if (!sValidSiteUrl.Equals(string.Empty))
                 {
                     bool bUrlValidity = CheckUrlValidity(sValidSiteUrl);
@@ -1275,7 +1271,7 @@ namespace Norrevik
                 XmlNode removedNode = xSampleData.FirstChild;
                 // The XML declaration is dropped so FirstChild is the root element; a leading
                 // comment or processing instruction would be described instead.
-                if (removedNode != null && removedNode.NodeType.ToString().Equals("XmlDeclaration")) xSampleData.RemoveChild(removedNode);
+                if (removedNode != null && removedNode.NodeType == XmlNodeType.XmlDeclaration) xSampleData.RemoveChild(removedNode);
                 string sNodesString = DescribeXsnSchema(xSampleData.FirstChild.OuterXml);
                 xpnUtil.SelectSingleNode("/Util/XsnSchemaDescription", NamespaceManager).SetValue(sNodesString);
             }
@@ -1330,10 +1326,10 @@ namespace Norrevik
 
 
                 XmlNode nImage1 = dTempNode.CreateElement("image");
-                nImage1.InnerText = oFType.ToString();
+                nImage1.InnerText = oFType;
                 nChild.AppendChild(nImage1);
                 XmlNode nImage2 = dTempNode.CreateElement("imageOpen");
-                nImage2.InnerText = oRImage.ToString();
+                nImage2.InnerText = oRImage;
                 nChild.AppendChild(nImage2);
 
                 XmlNode nContents = dTempNode.CreateElement("contents");
@@ -1400,10 +1396,10 @@ namespace Norrevik
                     nAttribute.AppendChild(nContextMenu1);
 
                     XmlNode nAImage1 = docContainer.CreateElement("image");
-                    nAImage1.InnerText = oAType.ToString();
+                    nAImage1.InnerText = oAType;
                     nAttribute.AppendChild(nAImage1);
                     XmlNode nAImage2 = docContainer.CreateElement("imageOpen");
-                    nAImage2.InnerText = oAType.ToString();
+                    nAImage2.InnerText = oAType;
                     nAttribute.AppendChild(nAImage2);
 
                     nNode.AppendChild(nAttribute);
@@ -1739,8 +1735,7 @@ namespace Norrevik
         private string ExtractAttachedFile(string base64)
         {
             var xpcAttachment = new IP_WSS_Mapper.InfoPathAttachmentDecoder(base64);
-            string tempFile = xpcAttachment.SaveAttachment(Path.GetTempPath());
-            return tempFile;
+            return xpcAttachment.SaveAttachment(Path.GetTempPath());
         }
 
         /// <summary>

@@ -91,9 +91,8 @@ namespace Norrevik
                 // Nothing to upload.
                 return;
             }
-            XPathNavigator outputNav = null;
             XPathNavigator uploadResultsNav;
-            outputNav = UploadData(listName.ListNameToUse, batch, out uploadResultsNav);
+            XPathNavigator outputNav = UploadData(listName.ListNameToUse, batch, out uploadResultsNav);
             // Both result documents are checked because the service can report errors in either.
             // Any non-zero error code throws before IDs are assigned, so no IDs are written back
             // for a failed batch.
