@@ -248,15 +248,15 @@ namespace Norrevik
                         // The first mapping is cloned before the range delete so one blank row can
                         // be appended back; the group then keeps exactly one empty mapping.
                         xpnGroupIndicator.SetValue("");
-                        XPathNavigator xpnRepeatingGroup = xpnFirstMapping.Clone();
+                        XPathNavigator xpnNewMapping = xpnFirstMapping.Clone();
                         XPathNavigator xpnLastMapping = xpnGroup.SelectSingleNode("my:Mapping[last()]", NamespaceManager);
                         xpnFirstMapping.DeleteRange(xpnLastMapping);
-                        xpnRepeatingGroup.SelectSingleNode("my:FormField", NamespaceManager).SetValue("");
-                        xpnRepeatingGroup.SelectSingleNode("my:SharePointColumn", NamespaceManager).SetValue("");
-                        xpnRepeatingGroup.SelectSingleNode("my:FormField/@my:IsRichText", NamespaceManager).SetValue("false");
-                        xpnRepeatingGroup.SelectSingleNode("my:FormField/@my:IsId", NamespaceManager).SetValue("false");
-                        xpnRepeatingGroup.SelectSingleNode("my:FormField/@my:IsId", NamespaceManager).SetValue("false");
-                        xpnGroup.AppendChild(xpnRepeatingGroup);
+                        xpnNewMapping.SelectSingleNode("my:FormField", NamespaceManager).SetValue("");
+                        xpnNewMapping.SelectSingleNode("my:SharePointColumn", NamespaceManager).SetValue("");
+                        xpnNewMapping.SelectSingleNode("my:FormField/@my:IsRichText", NamespaceManager).SetValue("false");
+                        xpnNewMapping.SelectSingleNode("my:FormField/@my:IsId", NamespaceManager).SetValue("false");
+                        xpnNewMapping.SelectSingleNode("my:FormField/@my:IsId", NamespaceManager).SetValue("false");
+                        xpnGroup.AppendChild(xpnNewMapping);
                     }
                     else
                     {
@@ -302,7 +302,7 @@ namespace Norrevik
             string sNewValue = e.NewValue;
             char[] cDelimiter = { '|' };
             string[] sSplitNewValue = sNewValue.Split(cDelimiter);
-            string sNewValueArray = sSplitNewValue[0];
+            string sNodePath = sSplitNewValue[0];
             string sCaller = sSplitNewValue[2];
             string sNewXPath = sSplitNewValue[4];
             string[] sNewPath = sNewXPath.Split("/".ToCharArray());
@@ -317,9 +317,9 @@ namespace Norrevik
             string[] sSplitXPath = sBasePath.Split("/".ToCharArray());
             string sBaseTable = sSplitXPath[sSplitXPath.Length - 1];
 
-            if (sNewValueArray == "n")
-                sNewValueArray = null;
-            string sSplitNewValueString = string.Empty;
+            if (sNodePath == "n")
+                sNodePath = null;
+            string sBuiltPath = string.Empty;
             if (!string.IsNullOrEmpty(sBaseTable.Trim()))
             {
                 // The selected node must lie under the base table of the enclosing repeating
@@ -332,17 +332,17 @@ namespace Norrevik
                     bool bRegPath = false;
                     if (sNewPath.Length > 1)
                     {
-                        sSplitNewValueString = sNewXPath + "/" + sNewValueArray;
+                        sBuiltPath = sNewXPath + "/" + sNodePath;
                         for (int i = sNewPath.Length - 2; i >= 0; i--)
                         {
                             if (sNewPath[i] != "" & sNewPath[i] != sBaseTable)
                             {
-                                sSplitNewValueString = sNewPath[i] + "/" + sSplitNewValueString;
+                                sBuiltPath = sNewPath[i] + "/" + sBuiltPath;
                             }
                             else if (sNewPath[i] == sBaseTable)
                             {
                                 bRegPath = true;
-                                sNewValueArray = sSplitNewValueString;
+                                sNodePath = sBuiltPath;
                                 break;
                             }
                         }
@@ -352,7 +352,7 @@ namespace Norrevik
                     if (!bRegPath)
                     {
                         DataSources["Util"].CreateNavigator().SelectSingleNode("/Util/TreeStateWarning", NamespaceManager).SetValue(
-                            string.Format("The path that you are trying to add ({0}) is not a child of the current parent table ({1}); please manually add the field XPath.", sNewValueArray, sBaseTable));
+                            string.Format("The path that you are trying to add ({0}) is not a child of the current parent table ({1}); please manually add the field XPath.", sNodePath, sBaseTable));
                         return;
                     }
                 }
@@ -364,29 +364,29 @@ namespace Norrevik
                 // element name.
                 if (sNewXPath.Equals("folderTree"))
                 {
-                    sNewValueArray = sNewValueArray.Replace("/", "");
-                    sSplitNewValueString = sNewValueArray.Replace("/", "");
+                    sNodePath = sNodePath.Replace("/", "");
+                    sBuiltPath = sNodePath.Replace("/", "");
                 }
                 else
                 {
-                    sSplitNewValueString = sNewXPath + "/" + sNewValueArray;
+                    sBuiltPath = sNewXPath + "/" + sNodePath;
                 }
                 for (int i = sNewPath.Length - 2; i >= 0; i--)
                 {
                     if (sNewPath[i] != "")
                     {
-                        sSplitNewValueString = sNewPath[i] + "/" + sSplitNewValueString;
+                        sBuiltPath = sNewPath[i] + "/" + sBuiltPath;
                     }
                     else
                     {
-                        sNewValueArray = sSplitNewValueString;
+                        sNodePath = sBuiltPath;
                         break;
                     }
                 }
             }
             // xpnNodeTarget is null when the caller id is neither select button, and SetValue
             // would then throw.
-            xpnNodeTarget.SetValue(sNewValueArray);
+            xpnNodeTarget.SetValue(sNodePath);
             HidePane();
         }
         #endregion
@@ -1366,9 +1366,9 @@ namespace Norrevik
                 //For attributes
                 string oAType = "attribute.gif";
 
-                ArrayList allowedNullNSes = new ArrayList();
+                ArrayList excludedPrefixes = new ArrayList();
                 // Attributes and nodes with the xmlns or xd prefix are left out of the tree.
-                allowedNullNSes.AddRange(new string[] { "xmlns", "xd" });
+                excludedPrefixes.AddRange(new string[] { "xmlns", "xd" });
 
                 //First, see if the item has any attributes. Add those to the tree as well.
                 //This function is also where I ensure that I'm not going to include the xmlns attributes from child nodes.
@@ -1377,7 +1377,7 @@ namespace Norrevik
                 foreach (XmlNode nAttributes in nParent.Attributes)
                 {
                     //exclude the xmlns attributes from child nodes.
-                    if (allowedNullNSes.Contains(nAttributes.Prefix)) continue;
+                    if (excludedPrefixes.Contains(nAttributes.Prefix)) continue;
 
                     XmlNode nAttribute = docContainer.CreateElement("entity");
                     XmlAttribute iAtt11 = docContainer.CreateAttribute("id");
@@ -1409,7 +1409,7 @@ namespace Norrevik
                 foreach (XmlNode nChildren in nParent.SelectNodes(@"./node()[local-name(.) != local-name( following-sibling::node() )]"))
                 {
                     //exclude the xmlns attributes from child nodes.
-                    if (allowedNullNSes.Contains(nChildren.Prefix)) continue;
+                    if (excludedPrefixes.Contains(nChildren.Prefix)) continue;
 
                     //First, initialize the root node we're going to create.
                     XmlNode nChild = docContainer.CreateElement("entity");

@@ -42,11 +42,11 @@ namespace Norrevik
         /// </summary>
         internal void Add(XPathNavigator nav)
         {
-            Mapping q = new Mapping(nav);
-            this.AllMappings.Add(q);
-            if (q.Level == 0)
+            Mapping mapping = new Mapping(nav);
+            this.AllMappings.Add(mapping);
+            if (mapping.Level == 0)
             {
-                this.TopLevelMappings.Add(q);
+                this.TopLevelMappings.Add(mapping);
             }
         }
     }
