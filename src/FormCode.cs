@@ -1071,7 +1071,7 @@ namespace Norrevik
 
         private bool CheckUrlValidity(string sSharePointUrl)
         {
-            if (sSharePointUrl.Contains("http://").Equals(true) || sSharePointUrl.Contains("https://").Equals(true))
+            if (sSharePointUrl.Contains("http://") || sSharePointUrl.Contains("https://"))
             {
                 return true;
             }
